@@ -1,0 +1,78 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using System.Threading.Tasks;
+using System.IO.Pipes;
+
+namespace MftService;
+
+internal static class Program
+{
+    private static Mutex? _singleInstanceMutex;
+
+    [STAThread]
+    private static void Main(string[] args)
+    {
+        // 1. Enforce single instance
+        bool isNew;
+        try
+        {
+            _singleInstanceMutex = new Mutex(true, @"Global\CydaRio_MftService_SingleInstance", out isNew);
+        }
+        catch
+        {
+            isNew = false;
+        }
+
+        if (!isNew)
+        {
+            return;
+        }
+
+        try
+        {
+            // 2. Create Index Engine
+            var engine = new MftIndexEngine();
+
+            // 3. Initialize Engine Asynchronously with memory cleanup after load
+            var exitEvent = new ManualResetEvent(false);
+            Task.Run(() =>
+            {
+                try
+                {
+                    engine.InitializeAllNtfsVolumes();
+                    // Release memory left over from startup allocations
+                    GC.Collect();
+                    GC.WaitForPendingFinalizers();
+                    GC.Collect();
+                    using (var currentProcess = Process.GetCurrentProcess())
+                    {
+                        NativeMethods.EmptyWorkingSet(currentProcess.Handle);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine($"[InitEngine] Error: {ex.Message}");
+                }
+            });
+
+            // 4. Start Named Pipe Server
+            var pipeServer = new NamedPipeServer(engine);
+            pipeServer.Start();
+
+            // 5. Wait for shutdown or process exit
+            AppDomain.CurrentDomain.ProcessExit += (_, __) =>
+            {
+                exitEvent.Set();
+            };
+
+            exitEvent.WaitOne();
+            pipeServer.Stop();
+        }
+        finally
+        {
+            _singleInstanceMutex?.ReleaseMutex();
+            _singleInstanceMutex?.Dispose();
+        }
+    }
+}

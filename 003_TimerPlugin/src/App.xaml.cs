@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Timer_Plugin
+{
+    public partial class App : Application
+    {
+    }
+}
