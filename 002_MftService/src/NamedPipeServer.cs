@@ -39,17 +39,26 @@ public class NamedPipeServer
         {
             try
             {
-                var pipeSecurity = new PipeSecurity();
-                var sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-                pipeSecurity.AddAccessRule(new PipeAccessRule(sid, PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.CreateNewInstance | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadPermissions, AccessControlType.Allow));
+                NamedPipeServerStream server;
+                if (OperatingSystem.IsWindows())
+                {
+                    var pipeSecurity = new PipeSecurity();
+                    var sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+                    pipeSecurity.AddAccessRule(new PipeAccessRule(sid, PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.CreateNewInstance | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadPermissions, AccessControlType.Allow));
 
-                var server = NamedPipeServerStreamAcl.Create(
-                    PIPE_NAME,
-                    PipeDirection.InOut,
-                    NamedPipeServerStream.MaxAllowedServerInstances,
-                    PipeTransmissionMode.Byte,
-                    PipeOptions.Asynchronous,
-                    65536, 65536, pipeSecurity);
+                    server = NamedPipeServerStreamAcl.Create(
+                        PIPE_NAME,
+                        PipeDirection.InOut,
+                        NamedPipeServerStream.MaxAllowedServerInstances,
+                        PipeTransmissionMode.Byte,
+                        PipeOptions.Asynchronous,
+                        65536, 65536, pipeSecurity);
+                }
+                else
+                {
+                    // Pipe ACLs exist only on Windows; elsewhere the same pipe is created without one.
+                    server = new NamedPipeServerStream(PIPE_NAME, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 65536, 65536);
+                }
 
                 await server.WaitForConnectionAsync(ct);
                 _ = Task.Run(() => HandleClientAsync(server, ct), ct);
