@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace CydaRio
+{
+    public partial class App : Application
+    {
+    }
+}
