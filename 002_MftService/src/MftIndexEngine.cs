@@ -441,18 +441,22 @@ public sealed class MftIndexEngine
                 index = vol.RepairCursorIndex;
                 if (index >= vol.Nodes.Count) break;
                 node = vol.Nodes[index];
-                vol.RepairCursorIndex = index + 1;
             }
-            if (node.Frn == 0 || !NativeMethods.GetFileInfoById(handle, node.Frn, out long sizeBytes, out long lastWriteTicks)) continue;
+            long sizeBytes = 0, lastWriteTicks = 0;
+            bool read = node.Frn != 0 && NativeMethods.GetFileInfoById(handle, node.Frn, out sizeBytes, out lastWriteTicks);
 
             lock (vol.LockObj)
             {
-                // The slot may have been freed or the volume read again meanwhile.
-                if (index < vol.Nodes.Count && vol.Nodes[index].Frn == node.Frn)
+                // The cursor moves past a node only once it is filled in, so a cursor at
+                // Nodes.Count means every size is known. A volume read again meanwhile has reset
+                // the cursor, and a freed slot is left as it is.
+                if (vol.RepairCursorIndex != index) continue;
+                if (read && index < vol.Nodes.Count && vol.Nodes[index].Frn == node.Frn)
                 {
                     vol.Nodes[index] = WithFrnAndInfo(vol.Nodes[index], node.Frn, lastWriteTicks, sizeBytes);
                     vol.SizeIndexDirty = true;
                 }
+                vol.RepairCursorIndex = index + 1;
             }
         }
         return true;
