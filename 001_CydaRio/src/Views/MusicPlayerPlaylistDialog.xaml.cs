@@ -8,8 +8,8 @@ using GongSolutions.Wpf.DragDrop;
 namespace CydaRio.Views
 {
     /// <summary>
-    /// Edits the music player's playlist: tracks are reordered by dragging, files dropped from the
-    /// shell are inserted, and radio stations are added from the station search.
+    /// Edits the music player's playlist: tracks are reordered by dragging and files dropped from
+    /// the shell are inserted.
     /// </summary>
     public partial class MusicPlayerPlaylistDialog : Window
     {
@@ -68,20 +68,6 @@ namespace CydaRio.Views
             return dropInfo.Data is IDataObject data && data.GetDataPresent(DataFormats.FileDrop)
                 ? data.GetData(DataFormats.FileDrop) as string[]
                 : null;
-        }
-
-        private void AddRadioButton_Click(object sender, RoutedEventArgs e)
-        {
-            var dialog = new RadioSearchDialog { Owner = this };
-            if (dialog.ShowDialog() == true && dialog.SelectedItem != null)
-            {
-                _playlist.Add(dialog.SelectedItem);
-            }
-        }
-
-        private void CloseButton_Click(object sender, RoutedEventArgs e)
-        {
-            Close();
         }
     }
 }
