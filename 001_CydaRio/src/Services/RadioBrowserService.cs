@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Net.Http.Json;
+using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using CydaRio.Models;
 
@@ -84,7 +85,7 @@ namespace CydaRio.Services
 
         private sealed class ServerEntry
         {
-            [System.Text.Json.Serialization.JsonPropertyName("name")]
+            [JsonPropertyName("name")]
             public string Name { get; set; } = string.Empty;
         }
     }
