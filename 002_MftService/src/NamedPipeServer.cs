@@ -37,13 +37,15 @@ public class NamedPipeServer
     {
         while (!ct.IsCancellationRequested)
         {
+            NamedPipeServerStream? server = null;
             try
             {
-                NamedPipeServerStream server;
                 if (OperatingSystem.IsWindows())
                 {
                     var pipeSecurity = new PipeSecurity();
-                    var sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+                    // Only the account the service runs under may connect.
+                    using var identity = WindowsIdentity.GetCurrent();
+                    var sid = identity.User!;
                     pipeSecurity.AddAccessRule(new PipeAccessRule(sid, PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.CreateNewInstance | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadPermissions, AccessControlType.Allow));
 
                     server = NamedPipeServerStreamAcl.Create(
@@ -65,10 +67,12 @@ public class NamedPipeServer
             }
             catch (OperationCanceledException)
             {
+                server?.Dispose();
                 break;
             }
             catch (Exception ex)
             {
+                server?.Dispose();
                 Console.WriteLine($"[PipeServer] Listen error: {ex.Message}");
                 await Task.Delay(1000, ct);
             }

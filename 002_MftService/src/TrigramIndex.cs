@@ -89,8 +89,8 @@ public sealed class TrigramIndex
                     uint h = GetTrigramHash(nameSpan, i);
                     // A trigram is skipped only when it equals the one just before it. For "AAAA"
                     // the two identical "AAA" trigrams count once, but a repeat that is not
-                    // adjacent, as in "ABCXABC", counts twice. The same counting rule is used in
-                    // both passes and in the delta.
+                    // adjacent, as in "ABCXABC", counts twice, so a count can exceed what pass 2
+                    // writes: pass 2, like the delta, puts a node into a posting list only once.
                     if (h != last)
                     {
                         last = h;
@@ -111,9 +111,8 @@ public sealed class TrigramIndex
             counters[kvp.Key] = 0;
         }
 
-        // Pass 2 must visit exactly the same nodes as pass 1. If a name changed between the
-        // passes, a trigram could need more slots than were counted and the write to arr would
-        // overrun its array.
+        // Pass 2 reads the names again. If a name changed between the passes, a trigram could
+        // need more slots than were counted; the writes stop at the counted slots.
         for (int start = 0; start < nodeCount; start += DeltaRebuildThreshold)
         {
             int end = Math.Min(start + DeltaRebuildThreshold, nodeCount);
@@ -139,9 +138,10 @@ public sealed class TrigramIndex
                     if (h != last)
                     {
                         last = h;
-                        if (index.TryGetValue(h, out var arr))
+                        if (index.TryGetValue(h, out var arr) && counters[h] < arr.Length)
                         {
                             int pos = counters[h];
+                            if (pos > 0 && arr[pos - 1] == nodeId) continue;
                             arr[pos] = nodeId;
                             counters[h] = pos + 1;
                         }
@@ -149,6 +149,10 @@ public sealed class TrigramIndex
                 }
             }
         }
+
+        // Slots left unwritten are cut off, so no posting list holds a node that wasn't written.
+        foreach (var kvp in counters)
+            if (kvp.Value < index[kvp.Key].Length) index[kvp.Key] = index[kvp.Key][..kvp.Value];
 
         // Sort every posting list for intersection
         foreach (var arr in index.Values)
@@ -189,15 +193,16 @@ public sealed class TrigramIndex
                     }
                     deltaCount++;
                 }
-            }
-            // The delta and the removed set are replaced together, and only after the new base
-            // index is live. A node that was removed before the build but is still in the snapshot
-            // therefore stops being filtered out.
-            lock (_deltaLock)
-            {
-                _delta = newDelta;
-                _removedDelta = [];
-                _deltaCount = deltaCount;
+                // The delta and the removed set are replaced together, and only after the new base
+                // index is live. A node that was removed before the build but is still in the
+                // snapshot therefore stops being filtered out. The volume lock is still held, so
+                // no AddNode falls between the scan above and the swap.
+                lock (_deltaLock)
+                {
+                    _delta = newDelta;
+                    _removedDelta = [];
+                    _deltaCount = deltaCount;
+                }
             }
         }
         catch
