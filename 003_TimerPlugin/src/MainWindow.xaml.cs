@@ -243,9 +243,8 @@ namespace Timer_Plugin
 
         private void UpdateTimerDisplay()
         {
-            // "hh" shows only the hours part of the TimeSpan, so whole days are not displayed. For
-            // example, 25 hours shows as 01:00:00.
-            TimerText.Text = _remainingTime.ToString(@"hh\:mm\:ss");
+            // The hours are counted in full, days included. For example, 25 hours shows as 25:00:00.
+            TimerText.Text = $"{(int)_remainingTime.TotalHours:00}:{_remainingTime:mm\\:ss}";
         }
     }
 }
