@@ -42,6 +42,7 @@ namespace CydaRio.Core
         IntPtr _hQuery = IntPtr.Zero;
         readonly List<IntPtr> _hCounters = new List<IntPtr>();
         DateTime _lastRefreshTime = DateTime.MinValue;
+        float _lastUsage;
 
         public PdhGpuMonitor()
         {
@@ -106,10 +107,12 @@ namespace CydaRio.Core
         public float GetGpuUsage()
         {
             // Rebuilding every minute, or whenever no counters exist, picks up engine instances
-            // that appeared after the last build, such as those of newly started processes.
+            // that appeared after the last build, such as those of newly started processes. The
+            // rebuilt query holds only its priming sample, so this call gives the last reading.
             if ((DateTime.UtcNow - _lastRefreshTime).TotalSeconds > 60 || _hCounters.Count == 0)
             {
                 RebuildQuery();
+                return _lastUsage;
             }
 
             // Zero is returned both for no counters and for an idle GPU; callers cannot tell them
@@ -117,6 +120,7 @@ namespace CydaRio.Core
             if (_hQuery == IntPtr.Zero || _hCounters.Count == 0) return 0f;
 
             float maxUsage = 0f;
+            var engineUsage = new Dictionary<string, double>();
             try
             {
                 int collectResult = PdhCollectQueryData(_hQuery);
@@ -144,11 +148,15 @@ namespace CydaRio.Core
                             {
                                 IntPtr itemPtr = new IntPtr(buffer.ToInt64() + (i * itemSize));
                                 PDH_FMT_COUNTERVALUE_ITEM item = Marshal.PtrToStructure<PDH_FMT_COUNTERVALUE_ITEM>(itemPtr);
-                                // Takes the maximum rather than the sum, so the result stays in 0
-                                // to 100 for one engine.
-                                if (item.CStatus == ERROR_SUCCESS && item.doubleValue > maxUsage)
+                                // Each process has its own instance, "pid_N_luid_..."; the shares
+                                // of one engine are summed, and the busiest engine is reported.
+                                if (item.CStatus == ERROR_SUCCESS)
                                 {
-                                    maxUsage = (float)item.doubleValue;
+                                    string instance = Marshal.PtrToStringUni(item.szName) ?? "";
+                                    int luid = instance.IndexOf("luid_", StringComparison.OrdinalIgnoreCase);
+                                    string engine = luid >= 0 ? instance.Substring(luid) : instance;
+                                    engineUsage[engine] = engineUsage.GetValueOrDefault(engine) + item.doubleValue;
+                                    maxUsage = Math.Max(maxUsage, (float)Math.Min(100, engineUsage[engine]));
                                 }
                             }
                         }
@@ -163,7 +171,7 @@ namespace CydaRio.Core
             {
             }
 
-            return maxUsage;
+            return _lastUsage = maxUsage;
         }
 
         private void Cleanup()

@@ -62,8 +62,8 @@ namespace CydaRio.Views
                 {
                     string selectedPath = dialog.SelectedPath;
 
-                    // 選択されたフォルダがアプリのフォルダの内部にあるかチェック
-                    if (selectedPath.StartsWith(_appBasePath, StringComparison.OrdinalIgnoreCase))
+                    // A folder inside Skin is stored relative to Skin, where OK looks for it.
+                    if (selectedPath.StartsWith(initialPath, StringComparison.OrdinalIgnoreCase))
                     {
                         // 1. アプリのベースパス (例: C:\...\bin\Debug\) を除外
                         string relativeSkinPath = selectedPath.Substring(_appBasePath.Length);
@@ -87,7 +87,7 @@ namespace CydaRio.Views
                     }
                     else
                     {
-                        // アプリのフォルダ外が選択された場合は、代替として絶対パスを保存
+                        // Any other folder is stored as its absolute path.
                         SkinFolderTextBox.Text = selectedPath;
                     }
                 }

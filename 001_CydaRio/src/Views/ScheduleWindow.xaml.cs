@@ -645,9 +645,9 @@ namespace CydaRio.Views
         {
             for (int i = 0; i < comboBox.Items.Count; i++)
             {
-                // The items are ComboBoxItem objects, so each one serves as its own container and
-                // can be found here without waiting for generation.
-                if (comboBox.ItemContainerGenerator.ContainerFromIndex(i) is ComboBoxItem cbItem)
+                // The items are ComboBoxItem objects, so each one is read straight from Items; its
+                // container exists only once the drop-down has been opened.
+                if (comboBox.Items[i] is ComboBoxItem cbItem)
                 {
                     // Equals on the boxed tag compares by value, so an int tag matches an int
                     // argument and a DayOfWeek tag matches a DayOfWeek. A tag of a different type
@@ -747,9 +747,8 @@ namespace CydaRio.Views
                     MessageBox.Show("日は1～31の数値を選択してください。", "入力チェック", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
-                // Day limits are checked against the current year. February 29 is accepted only
-                // when the current year is a leap year.
-                int checkYear = DateTime.Now.Year;
+                // Day limits are checked against a leap year, so February 29 is a valid yearly date.
+                int checkYear = 2000;
                 if (day > DateTime.DaysInMonth(checkYear, month))
                 {
                     MessageBox.Show("指定された月に対応する正しい日を選択してください。", "入力チェック", MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -33,6 +33,7 @@ namespace CydaRio.Views
         /// </summary>
         private bool _isDisposed = false;
         private CancellationTokenSource? _initCts;
+        private string? _playerHtmlPath;
 
         /// <summary>
         /// These three hold the latest reported state and are handed back through PlaybackClosed,
@@ -132,7 +133,9 @@ namespace CydaRio.Views
                 string assetsDir = Path.Combine(Path.GetTempPath(), "LANVORA_YouTubePlayerWindow_Assets");
                 Directory.CreateDirectory(assetsDir);
 
-                string playerHtmlPath = Path.Combine(assetsDir, "window_player.html");
+                // Each window writes a page of its own, so two windows never load each other's page.
+                string pageName = $"window_player_{Guid.NewGuid():N}.html";
+                string playerHtmlPath = _playerHtmlPath = Path.Combine(assetsDir, pageName);
                 string playerHtmlContent = GenerateWindowPlayerHtml(_videoId, _playlistId, _startSeconds, _initialVolume);
                 
                 // The page is rewritten on every open so that it always embeds this window's
@@ -147,7 +150,7 @@ namespace CydaRio.Views
 
                 // The page is served over https under the virtual host, which gives it a real
                 // origin to pass to the player as 'origin'.
-                coreWebView.Navigate($"https://{WindowVirtualHost}/window_player.html");
+                coreWebView.Navigate($"https://{WindowVirtualHost}/{pageName}");
             }
             catch (OperationCanceledException)
             {
@@ -166,7 +169,7 @@ namespace CydaRio.Views
             {
                 // Any parse error or unexpected shape is swallowed by the catch below, so a bad
                 // message is dropped without affecting the window.
-                using var doc = JsonDocument.Parse(e.TryGetWebMessageAsString());
+                using var doc = JsonDocument.Parse(e.WebMessageAsJson);
                 var root = doc.RootElement;
                 string msgType = root.GetProperty("type").GetString() ?? "";
 
@@ -289,6 +292,8 @@ namespace CydaRio.Views
                 }
                 catch { }
             }
+
+            try { if (_playerHtmlPath != null) File.Delete(_playerHtmlPath); } catch { }
 
             // メイン画面に再生継続が可能な状態を通知
             PlaybackClosed?.Invoke(this, (_lastKnownSeconds, _lastKnownVolume, _wasPlaying));
