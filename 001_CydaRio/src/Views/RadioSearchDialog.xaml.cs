@@ -14,7 +14,7 @@ namespace CydaRio.Views
         /// <summary>
         /// Set only when a station is chosen and DialogResult is true; otherwise it stays null.
         /// </summary>
-        public PlaylistItem SelectedItem { get; private set; }
+        public PlaylistItem? SelectedItem { get; private set; }
         private readonly RadioBrowserService _radioService = new RadioBrowserService();
 
         public RadioSearchDialog()
@@ -42,11 +42,11 @@ namespace CydaRio.Views
             {
                 // A preset's Tag takes priority over its caption; the keyword is lowercased and
                 // trimmed before being used for both searches.
-                string monacaKeyword = (btn.Tag?.ToString() ?? btn.Content.ToString() ?? "").ToLowerInvariant().Trim();
-                StatusText.Text = $"\"{monacaKeyword}\" を検索中...";
+                string keyword = (btn.Tag?.ToString() ?? btn.Content.ToString() ?? "").ToLowerInvariant().Trim();
+                StatusText.Text = $"\"{keyword}\" を検索中...";
 
-                var tagTask = _radioService.SearchByTagAsync(monacaKeyword, 30);
-                var nameTask = _radioService.SearchByNameAsync(monacaKeyword, 30);
+                var tagTask = _radioService.SearchByTagAsync(keyword, 30);
+                var nameTask = _radioService.SearchByNameAsync(keyword, 30);
 
                 // The tag search and the name search run concurrently, and the code waits for both
                 // before merging.
