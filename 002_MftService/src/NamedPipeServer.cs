@@ -153,12 +153,12 @@ public class NamedPipeServer
                     }
                     else
                     {
-                        var allDrives = System.IO.DriveInfo.GetDrives()
+                        var syncDrives = System.IO.DriveInfo.GetDrives()
                             .Where(d => d.DriveType == System.IO.DriveType.Fixed && d.IsReady && d.DriveFormat.Equals("NTFS", StringComparison.OrdinalIgnoreCase))
                             .Select(d => char.ToUpperInvariant(d.Name[0]));
-                        foreach (char dLoop in allDrives)
+                        foreach (char drive in syncDrives)
                         {
-                            _engine.SyncDrive(dLoop, false);
+                            _engine.SyncDrive(drive, false);
                         }
                         return JsonSerializer.Serialize(new { success = true });
                     }
@@ -172,12 +172,12 @@ public class NamedPipeServer
                     }
                     else
                     {
-                        var allDrives2 = System.IO.DriveInfo.GetDrives()
+                        var rebuildDrives = System.IO.DriveInfo.GetDrives()
                             .Where(d => d.DriveType == System.IO.DriveType.Fixed && d.IsReady && d.DriveFormat.Equals("NTFS", StringComparison.OrdinalIgnoreCase))
                             .Select(d => char.ToUpperInvariant(d.Name[0]));
-                        foreach (char dLoop in allDrives2)
+                        foreach (char drive in rebuildDrives)
                         {
-                            _engine.SyncDrive(dLoop, true);
+                            _engine.SyncDrive(drive, true);
                         }
                         return JsonSerializer.Serialize(new { success = true });
                     }
@@ -241,8 +241,7 @@ public class NamedPipeServer
             caseSensitive = root.TryGetProperty("caseSensitive", out var csElem) ? csElem.GetBoolean() : false;
             sizePriority = root.TryGetProperty("sizePriority", out var spElem) ? spElem.GetBoolean() : false;
 
-            int limitFetch = limit;
-            items = _engine.Search(query, scope, type, limitFetch, out totalCount, caseSensitive, sizePriority);
+            items = _engine.Search(query, scope, type, limit, out totalCount, caseSensitive, sizePriority);
 
             if (!sizePriority && items != null && items.Count > 1)
             {
