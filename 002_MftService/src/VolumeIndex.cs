@@ -6,8 +6,8 @@ using System.Runtime.InteropServices;
 
 namespace MftService
 {
-    // 核心优化 1：使用结构体 (Struct) 表示节点
-    // 避免为每个节点单独分配 GC 堆对象，所有节点存放在一个连续的内存块中
+    // Each node is a struct, so no node is a separate object on the GC heap: all nodes lie in
+    // one contiguous block of memory.
     public readonly struct CompactFileNode
     {
         public ulong Frn { get; }
@@ -42,30 +42,30 @@ namespace MftService
         public ulong UsnJournalId { get; set; }
         public long NextUsn { get; set; }
 
-        // 核心优化 1：直接使用 struct 列表 (无指针引用，GC 扫描时跳过)
+        // A plain list of structs: it holds no references, so the GC doesn't scan it.
         public List<CompactFileNode> Nodes { get; } = new List<CompactFileNode>(1000000);
 
-        // 核心优化 2：使用普通 Dictionary 建立 FRN 到节点下标的映射
+        // A plain Dictionary from each FRN to its node's index.
         public Dictionary<ulong, int> FrnToIndexMap { get; } = new Dictionary<ulong, int>(1000000);
 
-        // 核心优化 3：连续文本池
+        // One contiguous buffer holding every name.
         public List<char> NameBuffer { get; } = new List<char>(16777216);
 
         public readonly object LockObj = new object();
         public DateTime LastSyncTimeUtc { get; set; }
 
-        // 补完引擎状态
+        // Repair pass state
         public int RepairCursorIndex = 0;
 
-        // 排序与搜索索引状态
+        // Size ordering and search index state
         public readonly object SyncGate = new object();
         public volatile int[] SizeSortedIndices = Array.Empty<int>();
         public volatile bool SizeIndexReady = false;
         public volatile bool SizeIndexDirty = false;
-        public TrigramIndex TrigramIndex = null;
+        public TrigramIndex? TrigramIndex = null;
         public int TotalFileCount = 0;
 
-        // 安全提取文本切片
+        // Reads a node's name as a slice of the buffer, safely
         public ReadOnlySpan<char> GetNameSpan(in CompactFileNode node)
         {
             // A record whose name lies outside the current buffer, such as one read after Clear,
@@ -84,7 +84,7 @@ namespace MftService
             return new string(GetNameSpan(node));
         }
 
-        // 直接向连续内存追加名称
+        // Appends a name straight to the contiguous buffer
         public (int Offset, ushort Length) AppendName(string name)
         {
             int offset = NameBuffer.Count;
