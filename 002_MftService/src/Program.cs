@@ -13,7 +13,7 @@ internal static class Program
     [STAThread]
     private static void Main(string[] args)
     {
-        // 1. Enforce single instance
+        // Enforce single instance
         bool isNew;
         try
         {
@@ -31,10 +31,10 @@ internal static class Program
 
         try
         {
-            // 2. Create Index Engine
+            // Create Index Engine
             var engine = new MftIndexEngine();
 
-            // 3. Initialize Engine Asynchronously with memory cleanup after load
+            // Initialize Engine Asynchronously with memory cleanup after load
             var exitEvent = new ManualResetEvent(false);
             Task.Run(() =>
             {
@@ -56,11 +56,11 @@ internal static class Program
                 }
             });
 
-            // 4. Start Named Pipe Server
+            // Start Named Pipe Server
             var pipeServer = new NamedPipeServer(engine);
             pipeServer.Start();
 
-            // 5. Wait for shutdown or process exit
+            // Wait for shutdown or process exit
             AppDomain.CurrentDomain.ProcessExit += (_, __) =>
             {
                 exitEvent.Set();

@@ -65,13 +65,13 @@ namespace CydaRio.Views
                     // A folder inside Skin is stored relative to Skin, where OK looks for it.
                     if (selectedPath.StartsWith(initialPath, StringComparison.OrdinalIgnoreCase))
                     {
-                        // 1. アプリのベースパス (例: C:\...\bin\Debug\) を除外
+                        // アプリのベースパス (例: C:\...\bin\Debug\) を除外
                         string relativeSkinPath = selectedPath.Substring(_appBasePath.Length);
                         
-                        // 2. 先頭のディレクトリ区切り文字（\ または /）を削除
+                        // 先頭のディレクトリ区切り文字（\ または /）を削除
                         relativeSkinPath = relativeSkinPath.TrimStart(new[] { '\\', '/' });
 
-                        // 3. "Skin\" の部分まで削除されていることを確認し、相対パスのみを取得
+                        // "Skin\" の部分まで削除されていることを確認し、相対パスのみを取得
                         if (relativeSkinPath.StartsWith("Skin", StringComparison.OrdinalIgnoreCase))
                         {
                             // Only a leading "Skin" segment is removed, so a folder picked under

@@ -366,7 +366,7 @@ namespace CydaRio.Views
         /// </summary>
         private void SaveButton_Click(object sender, RoutedEventArgs e)
         {
-            // 1. 入力値バリデーション
+            // 入力値バリデーション
             if (string.IsNullOrWhiteSpace(FormContentTextBox.Text))
             {
                 MessageBox.Show("予定の内容を入力してください。", "入力チェック", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -417,7 +417,7 @@ namespace CydaRio.Views
                 return;
             }
 
-            // 2. 編集中か新規入力か
+            // 編集中か新規入力か
             if (_selectedItem != null)
             {
                 // 既存項目の更新
@@ -438,7 +438,7 @@ namespace CydaRio.Views
                 _allSchedules.Add(newItem);
             }
 
-            // 3. ファイルに保存、リスト再読込、リスト再表示
+            // ファイルに保存、リスト再読込、リスト再表示
             SaveSchedulesToIni();
             // After reloading, the list contains new objects read from the file, so references
             // held from before (such as _selectedItem) no longer belong to it. ClearForm below

@@ -93,7 +93,7 @@ namespace CydaRio.Views
 
             try
             {
-                // 1. WebView2 ユーザーデータフォルダ (軽量化・権限エラー回避)
+                // WebView2 ユーザーデータフォルダ (軽量化・権限エラー回避)
                 string tempFolder = Path.Combine(
                     Path.GetTempPath(),
                     "LANVORA_YouTubeGadget_WebView2",
@@ -102,7 +102,7 @@ namespace CydaRio.Views
                 // "default" is used when the SID is unavailable.
                 Directory.CreateDirectory(tempFolder);
 
-                // 2. WebView2 環境・オプション設定
+                // WebView2 環境・オプション設定
                 var options = new CoreWebView2EnvironmentOptions
                 {
                     AdditionalBrowserArguments = "--autoplay-policy=no-user-gesture-required --disable-features=msSmartScreenProtection"
@@ -129,7 +129,7 @@ namespace CydaRio.Views
                 // WebView2 メッセージリスニング
                 PlayerWebView.WebMessageReceived += OnWebMessageReceived;
 
-                // 3. 専用プレイヤー HTML ファイルの生成 & マッピング
+                // 専用プレイヤー HTML ファイルの生成 & マッピング
                 string assetsDir = Path.Combine(Path.GetTempPath(), "LANVORA_YouTubePlayerWindow_Assets");
                 Directory.CreateDirectory(assetsDir);
 
