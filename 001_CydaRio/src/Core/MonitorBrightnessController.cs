@@ -82,7 +82,7 @@ namespace CydaRio.Core
                     // A zero-width range would divide by zero, so the raw value is returned as is.
                     if (max == min) return (int)current;
                     // Example: min 0, max 200, current 50 gives 25 percent.
-                    double percent = (double)(current - min) / (double)(max - min) * 100.0;
+                    double percent = (double)(current - min) / (max - min) * 100.0;
                     return (int)Math.Round(percent);
                 }
             }
@@ -117,7 +117,7 @@ namespace CydaRio.Core
                 {
                     // Maps the clamped percent onto the device range; with min 0 and max 200, a
                     // request of 5 clamps to 10 and writes 20.
-                    uint targetBrightness = (uint)Math.Round(min + (max - min) * ((double)safePercent / 100.0));
+                    uint targetBrightness = (uint)Math.Round(min + (max - min) * (safePercent / 100.0));
                     success = SetMonitorBrightness(mHandle, targetBrightness);
                 }
             }
